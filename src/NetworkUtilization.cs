@@ -1,0 +1,27 @@
+using System;
+using System.Management;
+
+namespace UtilizationLib
+{
+    public class NetworkUtilization 
+    {
+        public string NICName { get; set; }
+        /// <summary>
+        /// NetworkInterfaceType and OperationalStatus come from System.Net.NetworkInformation,
+        /// which this file does not import.
+        /// </summary>
+        public NetworkInterfaceType Type { get; set; }
+        public float LoadPercentage { get; set; }
+        public long Speed { get; set; }
+        public OperationalStatus ConnectionStatus { get; set; }
+        public long BytesSent { get; set; }
+        public long BytesReceived { get; set; }
+        public UtilStatus UtilizationStatus { get; set; }
+        public string Tag { get; set; }
+        /// <summary>
+        /// HC and HW are kept as given; nothing here sets or checks them.
+        /// </summary>
+        public int HC { get; set; }
+        public int HW { get; set; }
+    }
+}
