@@ -1,15 +1,12 @@
 using System;
 using System.Management;
+using System.Net.NetworkInformation;
 
 namespace UtilizationLib
 {
     public class NetworkUtilization 
     {
         public string NICName { get; set; }
-        /// <summary>
-        /// NetworkInterfaceType and OperationalStatus come from System.Net.NetworkInformation,
-        /// which this file does not import.
-        /// </summary>
         public NetworkInterfaceType Type { get; set; }
         public float LoadPercentage { get; set; }
         public long Speed { get; set; }
