@@ -190,11 +190,11 @@ namespace UtilizationLib
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(UtilizationPackage));
-                // If Serialize throws, the writer is not closed and the file handle stays open
-                // until finalisation.
-                TextWriter writer = new StreamWriter(FileName);
-                serializer.Serialize(writer, this);
-                writer.Close();
+                using (TextWriter writer = new StreamWriter(FileName))
+                {
+                    serializer.Serialize(writer, this);
+                    writer.Close();
+                }
                 return true;
             }
             catch (System.Exception ex)
@@ -473,19 +473,18 @@ namespace UtilizationLib
                     return m_dicNicSpeed[strNicGUID];
                 }
 
-                ManagementObjectCollection moc;
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2",
-                                  string.Format("SELECT * FROM Win32_NetworkAdapter where GUID ='{0}' ",strNicGUID.Replace("\\", "\\\\").Replace("'", "\\'")));
-
-                moc = mos.Get();
-
-                foreach (ManagementBaseObject managementBaseObject in moc)
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher(@"root\CIMV2",
+                                  string.Format("SELECT * FROM Win32_NetworkAdapter where GUID ='{0}' ",strNicGUID.Replace("\\", "\\\\").Replace("'", "\\'"))))
+                using (ManagementObjectCollection moc = mos.Get())
                 {
-                    long Speed = Convert.ToInt64(((ManagementObject)managementBaseObject)["Speed"]);
-                    // Add would throw on a duplicate key. That cannot happen here because the key
-                    // was just checked as absent and the method returns after the first row.
-                    m_dicNicSpeed.Add(strNicGUID, Speed);
-                    return Speed;
+                    foreach (ManagementBaseObject managementBaseObject in moc)
+                    {
+                        long Speed = Convert.ToInt64(((ManagementObject)managementBaseObject)["Speed"]);
+                        // Add would throw on a duplicate key. That cannot happen here because the key
+                        // was just checked as absent and the method returns after the first row.
+                        m_dicNicSpeed.Add(strNicGUID, Speed);
+                        return Speed;
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -506,18 +505,24 @@ namespace UtilizationLib
                 PerformanceCounter pcReceivedBytesPerSecond = new PerformanceCounter("Network Interface", "Bytes Received/sec", networkCard);
                 float totalSentBytes = 0;
                 float totalReceivedBytes = 0;
-                // The first NextValue of a rate counter returns 0, so the counters are sampled
-                // repeatedly here to get real readings.
+                // The first NextValue of a rate counter returns 0, so each counter is read once to
+                // start it, and then sampled ten times, 100 ms apart, to get real readings.
+                pcSentBytesPerSecond.NextValue();
+                pcReceivedBytesPerSecond.NextValue();
                 for (int i = 0; i < 10; i++)
                 {
+                    System.Threading.Thread.Sleep(100);
                     totalSentBytes += pcSentBytesPerSecond.NextValue();
                     totalReceivedBytes += pcReceivedBytesPerSecond.NextValue();
                 }
+                pcBandwidth.Dispose();
+                pcSentBytesPerSecond.Dispose();
+                pcReceivedBytesPerSecond.Dispose();
 
                 float totalSent = totalSentBytes;
                 float totalReceived = totalReceivedBytes;
                 
-                // Sums ten back-to-back samples of bytes per second and divides by ten times the
+                // Sums ten samples of bytes per second and divides by ten times the
                 // bandwidth in bits per second. The factor 8 turns bytes into bits. Example: 10
                 // samples totalling 12,500,000 B at 100,000,000 bps gives 8*12.5e6/(1e9)*100 =
                 // 10%. A bandwidth of 0 gives infinity or NaN rather than an exception.
