@@ -519,19 +519,16 @@ namespace UtilizationLib
                 pcSentBytesPerSecond.Dispose();
                 pcReceivedBytesPerSecond.Dispose();
 
-                float totalSent = totalSentBytes;
-                float totalReceived = totalReceivedBytes;
-                
                 // Sums ten samples of bytes per second and divides by ten times the
                 // bandwidth in bits per second. The factor 8 turns bytes into bits. Example: 10
                 // samples totalling 12,500,000 B at 100,000,000 bps gives 8*12.5e6/(1e9)*100 =
                 // 10%. A bandwidth of 0 gives infinity or NaN rather than an exception.
-                double currentBandWith = (8 * (totalSent + totalReceived) / (bandwidth * 10)) * 100;
+                double loadPercentage = (8 * (totalSentBytes + totalReceivedBytes) / (bandwidth * 10)) * 100;
 
                 AswmEntDebug.WriteLine(string.Format("Network Utilization : TotalBytes : {0} ; BandWith : {1} ; Percentage : {2}%",
-                    (totalSent + totalReceived).ToString(), bandwidth.ToString(), currentBandWith.ToString()));
+                    (totalSentBytes + totalReceivedBytes).ToString(), bandwidth.ToString(), loadPercentage.ToString()));
                 
-                return currentBandWith;
+                return loadPercentage;
             }
             catch (System.Exception ex)
             {
