@@ -360,18 +360,18 @@ namespace UtilizationLib
                             NetworkUtilization util = new NetworkUtilization();
                             IPInterfaceProperties nicProperties = nic.GetIPProperties();
                             util.NICName = nic.Description;
-                            // The value is copied only if it is defined in the local
+                            // The value is copied only if it is defined in the
                             // NetworkInterfaceType enum. Platform values this enum does not define
                             // are stored as Unknown.
                             if (Enum.IsDefined(typeof(NetworkInterfaceType),(int)nic.NetworkInterfaceType))
                             {
-                                util.Type = (NetworkInterfaceType)nic.NetworkInterfaceType;
+                                util.Type = nic.NetworkInterfaceType;
                             }
                             else
                             {
                                 util.Type = NetworkInterfaceType.Unknown;
                             }
-                            util.ConnectionStatus = (OperationalStatus)nic.OperationalStatus;
+                            util.ConnectionStatus = nic.OperationalStatus;
                             
 
                             if (util.ConnectionStatus != OperationalStatus.Up)
@@ -479,7 +479,7 @@ namespace UtilizationLib
                 {
                     foreach (ManagementBaseObject managementBaseObject in moc)
                     {
-                        long Speed = Convert.ToInt64(((ManagementObject)managementBaseObject)["Speed"]);
+                        long Speed = Convert.ToInt64(managementBaseObject["Speed"]);
                         // Add would throw on a duplicate key. That cannot happen here because the key
                         // was just checked as absent and the method returns after the first row.
                         m_dicNicSpeed.Add(strNicGUID, Speed);
