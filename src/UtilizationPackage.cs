@@ -582,20 +582,19 @@ namespace UtilizationLib
                 if (PerformanceCounterCategory.Exists("Processor"))
                 {
                     perfCounterCPUs = new List<PerformanceCounter>();
-                    int LogicalProcessorNumber = GetLogicCoreNumber();
-                    LogicCoreNumber = LogicalProcessorNumber;
+                    LogicCoreNumber = GetLogicCoreNumber();
                     dicCoreIndexShifBaseTable = GetCoreIndexBaseDic();
-                    AswmEntDebug.WriteLine("Detect CPU logic Core Numbers : " + LogicalProcessorNumber.ToString());
+                    AswmEntDebug.WriteLine("Detect CPU logic Core Numbers : " + LogicCoreNumber.ToString());
 
                     // Above 32 processors the counter list stays empty and WMI sampling is used
                     // instead, as decided in GetCpuUtilization.
-                    if (LogicalProcessorNumber <= 32)
+                    if (LogicCoreNumber <= 32)
                     {
-                        for (int index = 0; index < LogicalProcessorNumber; index++)
+                        for (int index = 0; index < LogicCoreNumber; index++)
                         {
-                            PerformanceCounter temp = new PerformanceCounter("Processor", "% Processor Time");
-                            temp.InstanceName = index.ToString();
-                            perfCounterCPUs.Add(temp);
+                            PerformanceCounter perfCounterCPU = new PerformanceCounter("Processor", "% Processor Time");
+                            perfCounterCPU.InstanceName = index.ToString();
+                            perfCounterCPUs.Add(perfCounterCPU);
                         }
                     }
                 }
