@@ -499,25 +499,25 @@ namespace UtilizationLib
         {
             try
             {
-                PerformanceCounter pcBandwidth = new PerformanceCounter("Network Interface", "Current Bandwidth", networkCard);
-                float bandwidth = pcBandwidth.NextValue();
-                PerformanceCounter pcSentBytesPerSecond = new PerformanceCounter("Network Interface", "Bytes Sent/sec", networkCard);
-                PerformanceCounter pcReceivedBytesPerSecond = new PerformanceCounter("Network Interface", "Bytes Received/sec", networkCard);
+                float bandwidth;
                 float totalSentBytes = 0;
                 float totalReceivedBytes = 0;
-                // The first NextValue of a rate counter returns 0, so each counter is read once to
-                // start it, and then sampled ten times, 100 ms apart, to get real readings.
-                pcSentBytesPerSecond.NextValue();
-                pcReceivedBytesPerSecond.NextValue();
-                for (int i = 0; i < 10; i++)
+                using (PerformanceCounter pcBandwidth = new PerformanceCounter("Network Interface", "Current Bandwidth", networkCard))
+                using (PerformanceCounter pcSentBytesPerSecond = new PerformanceCounter("Network Interface", "Bytes Sent/sec", networkCard))
+                using (PerformanceCounter pcReceivedBytesPerSecond = new PerformanceCounter("Network Interface", "Bytes Received/sec", networkCard))
                 {
-                    System.Threading.Thread.Sleep(100);
-                    totalSentBytes += pcSentBytesPerSecond.NextValue();
-                    totalReceivedBytes += pcReceivedBytesPerSecond.NextValue();
+                    bandwidth = pcBandwidth.NextValue();
+                    // The first NextValue of a rate counter returns 0, so each counter is read once
+                    // to start it, and then sampled ten times, 100 ms apart, to get real readings.
+                    pcSentBytesPerSecond.NextValue();
+                    pcReceivedBytesPerSecond.NextValue();
+                    for (int i = 0; i < 10; i++)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                        totalSentBytes += pcSentBytesPerSecond.NextValue();
+                        totalReceivedBytes += pcReceivedBytesPerSecond.NextValue();
+                    }
                 }
-                pcBandwidth.Dispose();
-                pcSentBytesPerSecond.Dispose();
-                pcReceivedBytesPerSecond.Dispose();
 
                 // Sums ten samples of bytes per second and divides by ten times the
                 // bandwidth in bits per second. The factor 8 turns bytes into bits. Example: 10
